@@ -470,6 +470,9 @@ namespace CorpseTracker {
                                 val = corpseList[n][1][0];
                                 corpseList[n][1][0] = corpseList[n + 1][1][0];
                                 corpseList[n + 1][1][0] = val;
+                                val = corpseList[n][1].Color;
+                                corpseList[n][1].Color = corpseList[n + 1][1].Color;
+                                corpseList[n + 1][1].Color = (Color)val;
                                 val = corpseList[n][2][0];
                                 corpseList[n][2][0] = corpseList[n + 1][2][0];
                                 corpseList[n + 1][2][0] = val;
