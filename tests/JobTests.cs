@@ -33,6 +33,7 @@ namespace Tests {
 
         public void Dispose() {
             host.Unload();
+            Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
         }
 
         private void Load() {
