@@ -25,7 +25,7 @@ namespace Decal.Adapter {
 }
 
 namespace Decal.Adapter.Wrappers {
-    public enum ObjectClass { Unknown, Player, Corpse }
+    public enum ObjectClass { Player, Corpse }
 
     public enum StringValueKey { FullDescription }
 
@@ -174,14 +174,10 @@ namespace Decal.Adapter.Wrappers {
         public int Color { get; set; }
         public float PSpin { get; set; }
         public float ScaleFactor { get; private set; }
-        public int AnchorId { get; private set; }
         public float AnchorHeight { get; private set; }
 
         public void Scale(float factor) { ScaleFactor = factor; }
 
-        public void Anchor(int id, float height, float dx, float dy, float dz) {
-            AnchorId = id;
-            AnchorHeight = height;
-        }
+        public void Anchor(int id, float height, float dx, float dy, float dz) { AnchorHeight = height; }
     }
 }
