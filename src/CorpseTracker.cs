@@ -419,24 +419,24 @@ namespace CorpseTracker {
                 for (int i = 0; i < corpseList.RowCount; i++) {
                     // Time left until five minutes after Created. A negative span means that point
                     // has passed.
-                    TimeSpan distance = corpses[(int)corpseList[i][4][0]].Created.AddMinutes(5.0) - DateTime.Now;
+                    TimeSpan timeLeft = corpses[(int)corpseList[i][4][0]].Created.AddMinutes(5.0) - DateTime.Now;
                     // WorldFilter distance scaled by 120 for display. Any value over 100 is shown
                     // as "Far".
-                    double decayTime = ((double)Core.WorldFilter.Distance(Core.CharacterFilter.Id, (int)corpseList[i][4][0])) * 120.0;
-                    if (decayTime > 100.0) {
+                    double distance = ((double)Core.WorldFilter.Distance(Core.CharacterFilter.Id, (int)corpseList[i][4][0])) * 120.0;
+                    if (distance > 100.0) {
                         corpseList[i][0][0] = "Far";
                     }
                     else {
-                        corpseList[i][0][0] = System.Math.Round(decayTime, 1);
+                        corpseList[i][0][0] = System.Math.Round(distance, 1);
                     }
                     // Only a remaining time in the range 0–300 seconds is printed. Anything else
                     // shows "-".
-                    if (distance.TotalSeconds > 300.0 || distance.TotalSeconds < 0.0) {
+                    if (timeLeft.TotalSeconds > 300.0 || timeLeft.TotalSeconds < 0.0) {
                         corpseList[i][2][0] = "-";
                     }
                     else {
                         // Pads the seconds to two digits, so 65 seconds reads "1:05".
-                        corpseList[i][2][0] = distance.Minutes.ToString() + ":" + (distance.Seconds < 10 ? "0" : "") + distance.Seconds.ToString();
+                        corpseList[i][2][0] = timeLeft.Minutes.ToString() + ":" + (timeLeft.Seconds < 10 ? "0" : "") + timeLeft.Seconds.ToString();
                     }
                     if (!corpses[(int)corpseList[i][4][0]].MyKill) {
                         corpseList[i][1].Color = Color.Yellow;
@@ -450,7 +450,7 @@ namespace CorpseTracker {
                     // Column 5 holds the sort key as a double. Choice 0 sorts by the scaled
                     // distance, and any other choice sorts by time left in milliseconds. The swap
                     // loop below casts this column to double, so it must never hold another type.
-                    corpseList[i][5][0] = (choSort.Selected == 0) ? decayTime : distance.TotalMilliseconds;
+                    corpseList[i][5][0] = (choSort.Selected == 0) ? distance : timeLeft.TotalMilliseconds;
                 }
 
                 // Sort the list
