@@ -422,7 +422,7 @@ namespace CorpseTracker {
                     TimeSpan timeLeft = corpses[(int)corpseList[i][4][0]].Created.AddMinutes(5.0) - DateTime.Now;
                     // WorldFilter distance scaled by 120 for display. Any value over 100 is shown
                     // as "Far".
-                    double distance = ((double)Core.WorldFilter.Distance(Core.CharacterFilter.Id, (int)corpseList[i][4][0])) * 120.0;
+                    double distance = Core.WorldFilter.Distance(Core.CharacterFilter.Id, (int)corpseList[i][4][0]) * 120.0;
                     if (distance > 100.0) {
                         corpseList[i][0][0] = "Far";
                     }
@@ -445,7 +445,7 @@ namespace CorpseTracker {
                         corpseList[i][1].Color = Color.White;
                     }
                     if (corpses[(int)corpseList[i][4][0]].Rare && !((string)corpseList[i][1][0]).StartsWith("*")) {
-                        corpseList[i][1][0] = "*" + (string)corpseList[i][1][0];
+                        corpseList[i][1][0] = "*" + corpseList[i][1][0];
                     }
                     // Column 5 holds the sort key as a double. Choice 0 sorts by the scaled
                     // distance, and any other choice sorts by time left in milliseconds. The swap
@@ -596,7 +596,7 @@ namespace CorpseTracker {
                     for (int n = 0; n < corpseList.RowCount; n++) {
                         newD = Core.WorldFilter.Distance(Core.CharacterFilter.Id, (int)corpseList[n][4][0]);
                         // A negative distance from WorldFilter is clamped to 0.
-                        newD = (newD < 0) ? 0 : newD - 0;
+                        newD = (newD < 0) ? 0 : newD;
                         dx = Core.WorldFilter[(int)corpseList[n][4][0]].Coordinates().EastWest - Core.WorldFilter[Core.CharacterFilter.Id].Coordinates().EastWest;
                         dy = Core.WorldFilter[(int)corpseList[n][4][0]].Coordinates().NorthSouth - Core.WorldFilter[Core.CharacterFilter.Id].Coordinates().NorthSouth;
                         // When dy is 0, Atan would divide by zero, so due east or west is set
