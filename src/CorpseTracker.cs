@@ -154,6 +154,8 @@ namespace CorpseTracker {
                 }
             }
 
+            settings.Close();
+
             lblVersion.Text = "Version " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(4);
         }
 
@@ -180,6 +182,7 @@ namespace CorpseTracker {
             RegistryKey settings = Registry.CurrentUser.OpenSubKey(@"Software\Wellalor\CorpseTracker");
             // Settings are saved only if the key exists, and Startup always creates it.
             if (settings != null) {
+                settings.Close();
                 settings = Registry.CurrentUser.CreateSubKey(@"Software\Wellalor\CorpseTracker");
                 settings.SetValue("Arrows", chkArrow.Checked);
                 settings.SetValue("Radar", chkRadar.Checked);
@@ -191,6 +194,7 @@ namespace CorpseTracker {
                 settings.SetValue("ArrowSize", sldArrowSize.SliderPostition);
                 settings.SetValue("ArrowHeight", sldArrowHeight.SliderPostition);
                 settings.SetValue("Sort", choSort.Text[choSort.Selected]);
+                settings.Close();
             }
         }
 
@@ -263,10 +267,12 @@ namespace CorpseTracker {
                     return;
 
                 // A corpse seen again keeps its Created, Opened and Deleted state. Its timer is
-                // not reset, and an opened or dismissed corpse does not come back.
+                // not reset, and an opened or dismissed corpse does not come back. Any other is
+                // identified again to list it again.
                 if (corpses.ContainsKey(e.New.Id)) {
                     corpses[e.New.Id].obj = e.New;
                     corpses[e.New.Id].Exists = true;
+                    Host.Actions.RequestId(e.New.Id);
                 }
                 else {
                     corpses.Add(e.New.Id, new CorpseInfo(e.New));

@@ -191,13 +191,16 @@ namespace Tests {
         }
 
         [Fact]
-        public void Released_corpse_loses_its_row_and_blip() {
+        public void Released_corpse_loses_its_row_and_blip_until_it_comes_back() {
             core.CharacterFilter.Login();
             Corpse(101, 0.1, 0.1);
             Corpse(102, 0.2, 0.2);
             core.WorldFilter.Remove(101);
             Assert.Equal(new object[] { 102 }, Column(4));
             Assert.Equal(new[] { 102 }, BlipIds);
+            Corpse(101, 0.1, 0.1);
+            Assert.Equal(new object[] { 101, 102 }, Column(4));
+            Assert.Equal(new[] { 102, 101 }, BlipIds);
         }
 
         [Fact]
